@@ -206,7 +206,7 @@ namespace SkyDriveAPI
             {
                 ArrayList a = new ArrayList();
 
-                string xmlSetup = ApplicationPath + "\\Documents\\";
+                string xmlSetup = Path.Combine(ApplicationPath, "Documents") + Path.DirectorySeparatorChar;
 
                 a.Add("FUNCTION");
                 a.Add("MENU" + user.Trim());
@@ -301,6 +301,7 @@ namespace SkyDriveAPI
             // real file of the same name without that suffix.
             watcher2.Filter = "*.TOSKY*";
             watcher2.Created += new FileSystemEventHandler(OnChanged);
+            watcher2.Renamed += new RenamedEventHandler(OnRenamed);
             watcher2.EnableRaisingEvents = true;
             // The watcher object is not stored anywhere; it keeps raising events only while it
             // stays alive.
