@@ -22,8 +22,7 @@ namespace System.Data.OracleClient
                 npgsql.Database = oracle["data source"].ToString().ToLower();
                 npgsql.Username = oracle.ContainsKey("user id") ? oracle["user id"].ToString() : null;
                 npgsql.Password = oracle.ContainsKey("password") ? oracle["password"].ToString() : null;
-                // The callers never close their connections: without a pool, each one ends when it
-                // is collected.
+                // Without a pool, each connection ends on the server when its caller closes it.
                 npgsql.Pooling = false;
             }
             Connection = new NpgsqlConnection(npgsql.ConnectionString);
@@ -37,6 +36,11 @@ namespace System.Data.OracleClient
         public void Open()
         {
             Connection.Open();
+        }
+
+        public void Close()
+        {
+            Connection.Close();
         }
     }
 

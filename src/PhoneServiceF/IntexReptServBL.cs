@@ -44,6 +44,7 @@ namespace PhoneServiceF
         {
             System.Data.DataSet result = new DataSet();
             string TableName = "Table";
+            OracleCommand objSelect = new OracleCommand();
             try
             {
                 String CommandType = "CommandText";
@@ -52,7 +53,6 @@ namespace PhoneServiceF
                 {
                     DBType = dicSrcParamater["DBTYPE"].ToString();
                 }
-                OracleCommand objSelect = new OracleCommand();
                 foreach (KeyValuePair<string, string> Parameter in dicSrcParamater)
                 {
                     switch (Parameter.Key)
@@ -137,6 +137,11 @@ namespace PhoneServiceF
             catch (Exception ex)
             {
                 Console.Write(ex.StackTrace, ex);
+            }
+            finally
+            {
+                if (objSelect.Connection != null)
+                    objSelect.Connection.Close();
             }
             return result;
         }

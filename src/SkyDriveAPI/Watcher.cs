@@ -57,36 +57,43 @@ namespace SkyDriveAPI
                 SetCycle = (TimeSpan)TimeSpan.FromDays(1);
 
                 // If the MENU file for this user was not found, this table is missing, the lookup
-                // throws, the catch below swallows it and the timer is never started.
+                // throws and no job is scheduled. A row that throws is skipped alone.
                 foreach (DataRow item in SetUser.Tables["MENU" + user].Rows)
                 {
-                    string strType = item["TYPE"].ToString();
-                    string strFrequency = item["FREQUENCY"].ToString();
-                    string strTime = item["TIME"].ToString();
-                    string strJob = item["JOB"].ToString();
-
-                    switch (strType)
+                    try
                     {
-                        case "SimpleInterval":
-                            break;
-                        case "ScheduledTimer":
-                            break;
-                        case "SingleEvent":
-                            DateTime TimeEvent = DateTime.Now;
-                            // For SingleEvent, TIME holds a minute offset from now, not a clock
-                            // time. For example, "15" at 10:00 gives 10:15, which is then
-                            // scheduled as a Daily event. A value outside the Int16 range or not a
-                            // number throws and ends all scheduling.
-                            TimeEvent = TimeEvent.AddMinutes(Convert.ToInt16(strTime));
-                            strTime = TimeEvent.ToString();
-                            ScheduledTime scheduleSingle = new ScheduledTime("Daily", strTime);
-                            SetAlarmTimer(scheduleSingle, strJob);
-                            break;
-                        case "AlarmTimer":
-                            ScheduledTime scheduleAlarm = new ScheduledTime(strFrequency, strTime);
+                        string strType = item["TYPE"].ToString();
+                        string strFrequency = item["FREQUENCY"].ToString();
+                        string strTime = item["TIME"].ToString();
+                        string strJob = item["JOB"].ToString();
 
-                            SetAlarmTimer(scheduleAlarm, strJob);
-                            break;
+                        switch (strType)
+                        {
+                            case "SimpleInterval":
+                                break;
+                            case "ScheduledTimer":
+                                break;
+                            case "SingleEvent":
+                                DateTime TimeEvent = DateTime.Now;
+                                // For SingleEvent, TIME holds a minute offset from now, not a clock
+                                // time. For example, "15" at 10:00 gives 10:15, which is then
+                                // scheduled as a Daily event. A value outside the Int16 range or not a
+                                // number throws, and the row is skipped.
+                                TimeEvent = TimeEvent.AddMinutes(Convert.ToInt16(strTime));
+                                strTime = TimeEvent.ToString();
+                                ScheduledTime scheduleSingle = new ScheduledTime("Daily", strTime);
+                                SetAlarmTimer(scheduleSingle, strJob);
+                                break;
+                            case "AlarmTimer":
+                                ScheduledTime scheduleAlarm = new ScheduledTime(strFrequency, strTime);
+
+                                SetAlarmTimer(scheduleAlarm, strJob);
+                                break;
+                        }
+                    }
+                    catch (Exception except)
+                    {
+                        Console.WriteLine(except.Message);
                     }
                 }
                 _AlarmTimer.Start();
@@ -255,7 +262,7 @@ namespace SkyDriveAPI
             get { return Path.GetDirectoryName(Application.ExecutablePath); }
         }
         
-        public System.Collections.Generic.Queue<KeyValuePair<string, string>> jobQ = null;
+        public System.Collections.Generic.Queue<KeyValuePair<string, string>> jobQ = new Queue<KeyValuePair<string, string>>();
 
         private System.Data.DataTable tbFileList = null;
 
@@ -309,7 +316,7 @@ namespace SkyDriveAPI
         }
         
         // Define the event handlers.
-        private void OnChanged(object source, FileSystemEventArgs e)
+        private async void OnChanged(object source, FileSystemEventArgs e)
         {
             string fPath = e.FullPath;
             if (jobQ == null) jobQ = new Queue<KeyValuePair<string, string>>();
@@ -337,10 +344,10 @@ namespace SkyDriveAPI
 
                 if (folder != "C:\\IntexReport\\PhoneDB")
                 {
-                    LiveClient.GetFolderID(folder);
+                    await LiveClient.GetFolderID(folder);
                 }
 
-                // The lock covers only the enqueue; ExecuteJob dequeues without locking.
+                // ExecuteJob dequeues under the same lock.
                 lock (jobQ)
                 {
                     jobQ.Enqueue(new KeyValuePair<string, string>(fPath, folder));
@@ -377,20 +384,23 @@ namespace SkyDriveAPI
 
             result = await LiveClient.UploadAsync(filePath, fileName, ms, OverwriteOption.Overwrite);
             
-            // Here the counter goes up after the upload and goes down only when it succeeds.
-            running++;
+            // Here the counter goes up after the upload and down again whether it succeeds or not.
+            Interlocked.Increment(ref running);
             if (result.Error == null)
             {
                 File.Delete(toPlain);
                 File.Delete(toPlain + ".TOSKY");
-                running--;
             }
+            Interlocked.Decrement(ref running);
         }
 
         public async void BatchUpload()
         {
-            // Replaces the queue, dropping any jobs still waiting in the old one.
-            jobQ = new Queue<KeyValuePair<string, string>>();
+            // Empties the queue, dropping any jobs still waiting in it.
+            lock (jobQ)
+            {
+                jobQ.Clear();
+            }
 
             try
             {
@@ -414,7 +424,10 @@ namespace SkyDriveAPI
                     {
                         // Every file in each first-level folder is queued. Each entry is later
                         // read after ".TOSKY" is removed from its name.
-                        jobQ.Enqueue(new KeyValuePair<string, string>(pFileList, folder));
+                        lock (jobQ)
+                        {
+                            jobQ.Enqueue(new KeyValuePair<string, string>(pFileList, folder));
+                        }
                     }//foreach (string pFileList in fileList)
                 }
 
@@ -448,8 +461,11 @@ namespace SkyDriveAPI
                         KeyValuePair<string, string> item;
                         // The count is checked again right before Dequeue, since other handlers
                         // can drain the queue at the same time.
-                        if (jobQ.Count == 0) break;
-                        item = jobQ.Dequeue();
+                        lock (jobQ)
+                        {
+                            if (jobQ.Count == 0) break;
+                            item = jobQ.Dequeue();
+                        }
 
                         try
                         {
@@ -472,11 +488,16 @@ namespace SkyDriveAPI
                                 // throws for files over 2 GB.
                                 fileStream.Read(ms.GetBuffer(), 0, Convert.ToInt32(fileStream.Length));
                             }
-                            // The counter brackets the awaited upload. If the upload throws, the
-                            // catch skips the decrement.
-                            running++;
-                            result = await LiveClient.UploadAsync(filePath, fileName, ms, OverwriteOption.Overwrite);
-                            running--;
+                            // The counter brackets the awaited upload, whether it ends or throws.
+                            Interlocked.Increment(ref running);
+                            try
+                            {
+                                result = await LiveClient.UploadAsync(filePath, fileName, ms, OverwriteOption.Overwrite);
+                            }
+                            finally
+                            {
+                                Interlocked.Decrement(ref running);
+                            }
 
                             // Both the plain file and its marker are deleted only after a
                             // successful upload; after a failure both stay in place.

@@ -28,12 +28,14 @@ namespace PhoneServiceWF.Tests
 
         const string JobSql = "select * from phonetest where kind = :KEY order by id";
 
+        const string ConnectionString = "Host=localhost;Database=intex;Username=intex;Password=YOUR_PASSWORD";
+
         public JobTests()
         {
             Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "PhoneServiceWF" + Guid.NewGuid().ToString("N"))).FullName);
             Directory.CreateDirectory(PhoneDB);
 
-            using (NpgsqlConnection connection = new NpgsqlConnection("Host=localhost;Database=intex;Username=intex;Password=YOUR_PASSWORD"))
+            using (NpgsqlConnection connection = new NpgsqlConnection(ConnectionString))
             {
                 connection.Open();
                 new NpgsqlCommand("drop table if exists phonetest cascade;"
@@ -56,6 +58,15 @@ namespace PhoneServiceWF.Tests
         static string GetInfo(string query)
         {
             return new IntexReptServBL().GetInfo("<Query>" + query + "</Query>").str0;
+        }
+
+        static long Connections()
+        {
+            using (NpgsqlConnection connection = new NpgsqlConnection(ConnectionString))
+            {
+                connection.Open();
+                return (long)new NpgsqlCommand("select count(*) from pg_stat_activity where usename = 'intex'", connection).ExecuteScalar();
+            }
         }
 
         static void WaitFor(Func<bool> condition, int seconds = 10)
@@ -86,6 +97,7 @@ namespace PhoneServiceWF.Tests
         [Fact]
         public void GetInfoAnswersTextStoredProcedureAndTableDirectQueries()
         {
+            long connections = Connections();
             string text = GetInfo("<ConnectionString>INTEX</ConnectionString><CommandType>Text</CommandType><CommandText>select * from phonetest where id = :ID</CommandText><ID>2</ID><DataTable>Phone</DataTable>");
             Assert.Contains("<Phone>", text);
             Assert.Contains("<name>beta</name>", text);
@@ -99,6 +111,8 @@ namespace PhoneServiceWF.Tests
             Assert.Equal(3, XElement.Parse(table).Elements("Table").Count());
 
             Assert.Null(GetInfo("<ConnectionString>ORACLE</ConnectionString><CommandText>select * from phonetest</CommandText>"));
+            Assert.Null(GetInfo("<ConnectionString>INTEX</ConnectionString><CommandText>select * from nosuchtable</CommandText>"));
+            Assert.Equal(connections, Connections());
         }
 
         [Fact]
@@ -192,7 +206,8 @@ namespace PhoneServiceWF.Tests
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             }
             File.WriteAllText(Path.Combine(Directory.CreateDirectory("Documents").FullName, "MENUWPSVC.XML"),
-                "<NewDataSet><MENUWPSVC><TYPE>SingleEvent</TYPE><FREQUENCY>Daily</FREQUENCY><TIME>1</TIME><JOB>DAILYUPDATE</JOB></MENUWPSVC></NewDataSet>");
+                "<NewDataSet><MENUWPSVC><TYPE>SingleEvent</TYPE><FREQUENCY>Daily</FREQUENCY><TIME>soon</TIME><JOB>DAILYMORNING</JOB></MENUWPSVC>"
+                + "<MENUWPSVC><TYPE>SingleEvent</TYPE><FREQUENCY>Daily</FREQUENCY><TIME>1</TIME><JOB>DAILYUPDATE</JOB></MENUWPSVC></NewDataSet>");
             string exe = Path.Combine(folder, "PhoneServiceWF.exe");
 
             Process program = Process.Start(new ProcessStartInfo("xvfb-run", "-a mono " + exe) { WorkingDirectory = folder, UseShellExecute = false });
