@@ -18,21 +18,16 @@ namespace PhoneServiceF
             {
                 XDocument xml = XDocument.Parse(para);
                 Dictionary<string, string> dic = new Dictionary<string, string>();
-                var rows = from item in xml.Elements() select item;
-                var Lsit = rows.ToList();
-                foreach (XElement Temp in Lsit)
+                foreach (XElement query in xml.Elements())
                 {
-                    var rows2 = from itemx in Temp.Elements() select itemx;
-                    foreach (XElement TempCon in rows2)
+                    foreach (XElement element in query.Elements())
                     {
-                        dic.Add(TempCon.Name.ToString(), TempCon.Value);
+                        dic.Add(element.Name.ToString(), element.Value);
                     }
                 }
-                System.Data.DataSet dstx = GetDataSetByQuery(dic);
-                string resultx = "";
-                string timespan = DateTime.Now.ToFileTime().ToString();
-                resultx = DataToXml.Convert2XML("PhoneData", dstx.Tables[0], timespan, null, true);
-                img.str0 = resultx;
+                System.Data.DataSet dataSet = GetDataSetByQuery(dic);
+                string timeStamp = DateTime.Now.ToFileTime().ToString();
+                img.str0 = DataToXml.Convert2XML("PhoneData", dataSet.Tables[0], timeStamp, null, true);
             }
             catch (Exception ex)
             {
@@ -70,7 +65,7 @@ namespace PhoneServiceF
                             string conectString = "";
                             if (scrConectString.ToUpper().Contains("INTEX"))
                             {
-                                conectString = ("user id=intex;" + ("data source=" + (scrConectString + (";password=YOUR_PASSWORD;Unicode=True;Persist Security Info=True;"))));
+                                conectString = "user id=intex;data source=" + scrConectString + ";password=YOUR_PASSWORD;Unicode=True;Persist Security Info=True;";
 
                             }
                             objSelect.Connection = new OracleConnection(conectString);
@@ -78,9 +73,9 @@ namespace PhoneServiceF
                                 objSelect.Connection.Open();
                             break;
                         case "CommandType":
-                            string resource = dicSrcParamater["CommandType"];
+                            string strCommandType = dicSrcParamater["CommandType"];
 
-                            switch (resource)
+                            switch (strCommandType)
                             {
                                 case "Text":
                                     objSelect.CommandType = System.Data.CommandType.Text;

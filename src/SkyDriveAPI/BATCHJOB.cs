@@ -32,8 +32,8 @@ namespace SkyDriveAPI
             {
                 string folder = Directory.CreateDirectory(Path.Combine(PhoneDB, job)).FullName;
                 string xmlFileName = Path.Combine(folder, job + ".XML");
-                string timespan = DateTime.Now.ToFileTime().ToString();
-                DataToXml.Convert2XML("PhoneData", result.Tables[0], timespan, xmlFileName, true);
+                string timeStamp = DateTime.Now.ToFileTime().ToString();
+                DataToXml.Convert2XML("PhoneData", result.Tables[0], timeStamp, xmlFileName, true);
                 File.WriteAllText(xmlFileName + ".TOSKY", "");
             }
             return result;
