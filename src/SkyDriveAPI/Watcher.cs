@@ -54,7 +54,7 @@ namespace SkyDriveAPI
                 DateTime SetTime = DateTime.Now;
                 TimeSpan SetCycle;
 
-                SetCycle = (TimeSpan)TimeSpan.FromDays(1);
+                SetCycle = TimeSpan.FromDays(1);
 
                 // If the MENU file for this user was not found, this table is missing, the lookup
                 // throws and no job is scheduled. A row that throws is skipped alone.
@@ -202,7 +202,7 @@ namespace SkyDriveAPI
         public DataSet LoadSetSETUP(string company, string user)
         {
             DataSet SetPatSETUP = new DataSet();
-            DataSet Table = new DataSet();
+            DataSet SetFile = new DataSet();
             // The merged data goes into SetUser and tbFileList; the DataSet that is returned is
             // always empty.
             SetUser = new DataSet();
@@ -211,23 +211,23 @@ namespace SkyDriveAPI
 
             try
             {
-                ArrayList a = new ArrayList();
+                ArrayList fileNames = new ArrayList();
 
                 string xmlSetup = Path.Combine(ApplicationPath, "Documents") + Path.DirectorySeparatorChar;
 
-                a.Add("FUNCTION");
-                a.Add("MENU" + user.Trim());
+                fileNames.Add("FUNCTION");
+                fileNames.Add("MENU" + user.Trim());
 
-                foreach (string fileName in a)
+                foreach (string fileName in fileNames)
                 {
                     xmlFileName = xmlSetup + fileName + ".XML";
 
                     // Missing XML files are skipped, so SetUser may hold no tables at all.
                     if (File.Exists(xmlFileName))
                     {
-                        Table = new DataSet();
-                        Table.ReadXml(xmlFileName);
-                        SetUser.Merge(Table);
+                        SetFile = new DataSet();
+                        SetFile.ReadXml(xmlFileName);
+                        SetUser.Merge(SetFile);
                     }
                 }
 
@@ -250,9 +250,9 @@ namespace SkyDriveAPI
             // so set it after the watchers have started.
             set { 
                 client = value;
-                foreach (string fileName in folders)
+                foreach (string folder in folders)
                 {
-                    client.GetFolderID(fileName);
+                    client.GetFolderID(folder);
                 }
             }
         }
@@ -369,7 +369,7 @@ namespace SkyDriveAPI
         {
             LiveOperationResult result = null;
 
-            string filePath = LiveClient.CheckFolderID(folder);
+            string folderID = LiveClient.CheckFolderID(folder);
 
             string toPlain = localfile.Replace(".TOSKY", "");
             MemoryStream ms = new MemoryStream();
@@ -382,7 +382,7 @@ namespace SkyDriveAPI
                 fileStream.Read(ms.GetBuffer(), 0, Convert.ToInt32(fileStream.Length));
             }
 
-            result = await LiveClient.UploadAsync(filePath, fileName, ms, OverwriteOption.Overwrite);
+            result = await LiveClient.UploadAsync(folderID, fileName, ms, OverwriteOption.Overwrite);
             
             // Here the counter goes up after the upload and down again whether it succeeds or not.
             Interlocked.Increment(ref running);
@@ -408,10 +408,10 @@ namespace SkyDriveAPI
 
                 string[] fileList;
                 string folder;
-                foreach (string pFolderList in folderList)
+                foreach (string pFolder in folderList)
                 {
-                    fileList = Directory.GetFiles(pFolderList);
-                    folder = pFolderList.Replace("C:\\IntexReport\\PhoneDB\\", "");
+                    fileList = Directory.GetFiles(pFolder);
+                    folder = pFolder.Replace("C:\\IntexReport\\PhoneDB\\", "");
 
                     // Uploads cannot start until each folder ID has been resolved, so the lookup
                     // is awaited here.
@@ -420,15 +420,15 @@ namespace SkyDriveAPI
                         await LiveClient.GetFolderID(folder);
                     }
 
-                    foreach (string pFileList in fileList)
+                    foreach (string pFile in fileList)
                     {
                         // Every file in each first-level folder is queued. Each entry is later
                         // read after ".TOSKY" is removed from its name.
                         lock (jobQ)
                         {
-                            jobQ.Enqueue(new KeyValuePair<string, string>(pFileList, folder));
+                            jobQ.Enqueue(new KeyValuePair<string, string>(pFile, folder));
                         }
-                    }//foreach (string pFileList in fileList)
+                    }//foreach (string pFile in fileList)
                 }
 
                 ExecuteJob();
@@ -474,7 +474,7 @@ namespace SkyDriveAPI
 
                             LiveOperationResult result = null;
 
-                            string filePath = LiveClient.CheckFolderID(folder);
+                            string folderID = LiveClient.CheckFolderID(folder);
 
                             string toPlain = localfile.Replace(".TOSKY", "");
                             MemoryStream ms = new MemoryStream();
@@ -492,7 +492,7 @@ namespace SkyDriveAPI
                             Interlocked.Increment(ref running);
                             try
                             {
-                                result = await LiveClient.UploadAsync(filePath, fileName, ms, OverwriteOption.Overwrite);
+                                result = await LiveClient.UploadAsync(folderID, fileName, ms, OverwriteOption.Overwrite);
                             }
                             finally
                             {
